@@ -1,0 +1,12 @@
+namespace Agent.Messaging
+{
+    /// <summary>
+    /// Holds no state or behaviour.
+    /// </summary>
+    public class NamedEvent
+    {
+        public NamedEvent()
+        {
+        }
+    }
+}
