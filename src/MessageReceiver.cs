@@ -115,7 +115,7 @@ namespace Agent.Messaging
                 this.instanceId = nextInstanceId++;
             }     
 
-            this.stateMachine = new StateMachineHelper<SenderReceiverStateMachineState>(allowedTransitions, sinkStates, SenderReceiverStateMachineState.Uninitialized, throwExceptionOnInvalidTransition: true);
+            this.stateMachine = new StateMachineHelper<SenderReceiverStateMachineState>(allowedTransitions, sinkStates, SenderReceiverStateMachineState.Uninitialized, allowTransitionToCurrentState: true);
             this.channelName = channelName;
             this.logger = new DetailedLogger(channelName + "_" + this.instanceId);
 
@@ -196,9 +196,9 @@ namespace Agent.Messaging
             // if we're already starting or running, that's OK - just return. Otherwise try and move to the Starting state
             lock (this)
             {
-                // The AND is always false with the shown transition table: Starting and Running
-                // cannot move to Starting. So a repeated Start reaches GoToState, which throws
-                // because invalid transitions throw.
+                // Transitions to the current state are allowed, so the AND holds in Starting and a
+                // repeated Start returns there. Running cannot move to Starting, so a Start while
+                // Running reaches GoToState, which throws.
                 if (this.stateMachine.CanGoToState(SenderReceiverStateMachineState.Starting) &&
                     this.stateMachine.IsInState(SenderReceiverStateMachineState.Starting, SenderReceiverStateMachineState.Running))
                 {

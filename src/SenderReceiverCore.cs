@@ -146,6 +146,16 @@ namespace Agent.Messaging
          }
 
       /// <summary>
+      /// Returns true iff the state machine is in one of the indicated states, given as separate arguments.
+      /// </summary>
+      /// <param name="possibleStates">The set of possible state values to test against.</param>
+      /// <returns>Returns true iff the state machine is in one of the indicated possible test states.</returns>
+      public bool IsInState(params T[] possibleStates)
+         {
+         return this.IsInState((IEnumerable<T>)possibleStates);
+         }
+
+      /// <summary>
       /// Asserts if the state machine isn't in the indicated state (an overly pedantic test, but still useful).
       /// </summary>
       /// <param name="state">State to test against.</param>
