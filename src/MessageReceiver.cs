@@ -272,6 +272,10 @@ namespace Agent.Messaging
                         System.Diagnostics.Debug.Assert(false, "Unknown thread exit value " + waitThreadExitState);
                         break;
                 }
+
+                // set the event so any threads calling the blocking 'Stop' method are released - this is irrelevant of the reason the thread was asked/had to exit (ie connection dropped or deliberately stopping)
+                // it is set under the lock that Start takes, so a restart's reset always comes after it
+                this.waitLoopTerminatedSignal.Set();
             }
 
             // raise the corresponding event, so anyone waiting on the event will see it only after the state machine has transitioned
@@ -289,9 +293,6 @@ namespace Agent.Messaging
                     RaiseSenderDisconnected();
                     break;
             }
-
-            // set the event so any threads calling the blocking 'Stop' method are released - this is irrelevant of the reason the thread was asked/had to exit (ie connection dropped or deliberately stopping)
-            this.waitLoopTerminatedSignal.Set();
 
             logger.Log("Thread is exiting");
         }
@@ -356,6 +357,10 @@ namespace Agent.Messaging
                 }
                 else
                 {
+                    // no loop thread was ever created, so there is nothing to stop or wait for
+                    if (this.waitLoopThread == null)
+                        return;
+
                     // Stopping is entered only while the loop thread is alive. If the thread has
                     // already ended, WaitThreadExitHandler will drive the state from its exit
                     // state instead.

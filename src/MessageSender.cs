@@ -229,6 +229,10 @@ namespace Agent.Messaging
                         Debug.Assert(false, "Unknown thread exit value " + this.sendThreadExitState);
                         break;
                 }
+
+                // Indicate to anyone waiting in StopImpl that the send loop has terminated
+                // (under the lock that Start takes, so a restart's reset always comes after it)
+                this.sendLoopTerminatedSignal.Set();
             }
 
             // Raise the appropriate event
@@ -242,9 +246,6 @@ namespace Agent.Messaging
                     RaiseStopped();
                     break;
             }
-
-            // Indicate to anyone waiting in StopImpl that the send loop has terminated
-            this.sendLoopTerminatedSignal.Set();
 
             this.logger.Log("Thread is exiting");
         }
@@ -291,6 +292,10 @@ namespace Agent.Messaging
                     this.stateMachine.IsInState(SenderReceiverStateMachineState.Stopping, SenderReceiverStateMachineState.Uninitialized, SenderReceiverStateMachineState.Initialized) )
                     return;
 
+                // No run has ever started, so there is no send loop to stop or wait for
+                if(this.sendingThread == null)
+                    return;
+
                 // When the thread is already dead, the state is left unchanged, but STOP is still
                 // queued and the wait below still happens.
                 if(this.sendingThread.IsAlive)
@@ -305,8 +310,7 @@ namespace Agent.Messaging
 
             // Wait until the exit handler signals that the send loop has terminated
             this.logger.Log ("Waiting until the thread stopped event is set...");
-            // Set by SendThreadExitHandler; if no run has ever started, nothing sets it and this
-            // waits forever.
+            // Set by SendThreadExitHandler; when no run has ever started, Stop has returned above.
             this.sendLoopTerminatedSignal.WaitOne();
             this.logger.Log (".. and done waiting!");
         }
@@ -567,6 +571,12 @@ namespace Agent.Messaging
             // Error or Disposed, which are the sink states.
             allowedTransitions[SenderReceiverStateMachineState.Running] =
                 new SenderReceiverStateMachineState[0];
+
+            allowedTransitions[SenderReceiverStateMachineState.Stopping] =
+                new SenderReceiverStateMachineState[]
+                    {
+                        SenderReceiverStateMachineState.Initialized
+                    };
 
             allowedTransitions[SenderReceiverStateMachineState.Error] =
                 new SenderReceiverStateMachineState[]

@@ -42,21 +42,104 @@ namespace Agent.Messaging.Tests
         public void MessagesArriveOnceInOrder()
         {
             string channel = NewChannel();
+            using (var sender = new MessageSender(channel))
+            using (var receiver = new MessageReceiver(channel))
+            {
+                var recorder = new Recorder(receiver);
+                receiver.Start();
+                sender.Start();
+                sender.SendMessage("first");
+                sender.SendMessage("second");
+                sender.SendMessage("third");
+                sender.Stop();
+
+                Assert.True(recorder.SenderDisconnected.WaitOne(TimeoutMs));
+                Assert.Equal(new[] { "first", "second", "third" }, recorder.Messages);
+            }
+        }
+
+        [Fact]
+        public void SenderStopsAndStartsAgain()
+        {
+            string channel = NewChannel();
+            using (var sender = new MessageSender(channel))
+            {
+                var stopped = new ManualResetEvent(false);
+                sender.Stopped += (s, e) => stopped.Set();
+                sender.Start();
+                sender.Stop();
+                Assert.True(stopped.WaitOne(TimeoutMs));
+                Assert.Equal(State.Initialized, sender.CurrentState);
+
+                sender.Start();
+                using (var receiver = new MessageReceiver(channel))
+                {
+                    var recorder = new Recorder(receiver);
+                    receiver.Start();
+                    sender.SendMessage("after the restart");
+                    sender.Stop();
+
+                    Assert.True(recorder.MessageReceived.WaitOne(TimeoutMs));
+                    Assert.Equal(new[] { "after the restart" }, recorder.Messages);
+                }
+            }
+        }
+
+        [Fact]
+        public void UnstartedEndsRefuseMessagesAndDispose()
+        {
+            string channel = NewChannel();
             var receiver = new MessageReceiver(channel);
             var sender = new MessageSender(channel);
-            var recorder = new Recorder(receiver);
 
-            receiver.Start();
-            sender.Start();
-            sender.SendMessage("first");
-            sender.SendMessage("second");
-            sender.SendMessage("third");
-            sender.Stop();
+            Assert.Throws<InvalidOperationException>(() => sender.SendMessage("too early"));
 
-            Assert.True(recorder.SenderDisconnected.WaitOne(TimeoutMs));
-            Assert.Equal(new[] { "first", "second", "third" }, recorder.Messages);
             receiver.Dispose();
             sender.Dispose();
+            Assert.Equal(State.Disposed, receiver.CurrentState);
+            Assert.Equal(State.Disposed, sender.CurrentState);
+        }
+
+        [Fact]
+        public void ReceiverRestartedOnSenderDisconnectedGetsTheNextMessage()
+        {
+            string channel = NewChannel();
+            var sender = new MessageSender(channel);
+            var receiver = new MessageReceiver(channel);
+            using (sender)
+            using (receiver)
+            {
+                State stateWhenDisconnected = State.Uninitialized;
+                EventHandler restart = null;
+                restart = (s, e) =>
+                {
+                    // A caller restarts the receiver from the event, on the exit handler's thread.
+                    stateWhenDisconnected = receiver.CurrentState;
+                    receiver.SenderDisconnected -= restart;
+                    receiver.Start();
+                };
+                receiver.SenderDisconnected += restart;
+                var recorder = new Recorder(receiver);
+
+                receiver.Start();
+                sender.Start();
+                sender.SendMessage("before");
+                sender.Stop();
+                Assert.True(recorder.SenderDisconnected.WaitOne(TimeoutMs));
+                Assert.Equal(State.Disconnected, stateWhenDisconnected);
+
+                sender.Start();
+                sender.SendMessage("after");
+                sender.Stop();
+                while (recorder.Messages.Count < 2)
+                    Assert.True(recorder.MessageReceived.WaitOne(TimeoutMs));
+                Assert.Equal(new[] { "before", "after" }, recorder.Messages);
+
+                // The restarted loop still runs here, so Stop must wait for it to end.
+                receiver.Stop();
+                Assert.Equal(State.Initialized, receiver.CurrentState);
+            }
+            Assert.Equal(State.Disposed, receiver.CurrentState);
         }
     }
 }
