@@ -334,6 +334,10 @@ namespace Agent.Messaging
                 System.Diagnostics.Debug.Assert(false, "Can't call Stop from the main loop thread; will deadlock");
             }
 
+            // wait until the wait thread has left 'Starting' for 'Running', as the sender does; once 'Stopping', it can't go to 'Running'
+            while (this.stateMachine.CurrentState == SenderReceiverStateMachineState.Starting)
+                Thread.Sleep(1);
+
             // change the state to 'stopping' - NOTE current state and thread exit state are different - stopping by asking is faintly different to stopping because the connection was dropped
             lock (this)
             {

@@ -141,5 +141,60 @@ namespace Agent.Messaging.Tests
             }
             Assert.Equal(State.Disposed, receiver.CurrentState);
         }
+
+        [Fact]
+        public void ReceiverStopsAndStopsAsync()
+        {
+            using (var receiver = new MessageReceiver(NewChannel()))
+            {
+                var recorder = new Recorder(receiver);
+                receiver.Start();
+                receiver.Stop();
+                Assert.Equal(State.Initialized, receiver.CurrentState);
+                Assert.True(recorder.Stopped.WaitOne(TimeoutMs));
+
+                receiver.Start();
+                receiver.StopAsync();
+                Assert.True(recorder.Stopped.WaitOne(TimeoutMs));
+                Assert.Equal(State.Initialized, receiver.CurrentState);
+            }
+        }
+
+        [Fact]
+        public void ReceiverStartedLateGetsEarlierMessages()
+        {
+            string channel = NewChannel();
+            using (var sender = new MessageSender(channel))
+            using (var receiver = new MessageReceiver(channel))
+            {
+                var recorder = new Recorder(receiver);
+                sender.Start();
+                sender.SendMessage("one");
+                sender.SendMessage("two");
+                sender.Stop();
+
+                receiver.Start();
+                Assert.True(recorder.SenderDisconnected.WaitOne(TimeoutMs));
+                Assert.Equal(new[] { "one", "two" }, recorder.Messages);
+            }
+        }
+
+        [Fact]
+        public void SenderOnAHeldChannelFails()
+        {
+            string channel = NewChannel();
+            using (var first = new MessageSender(channel))
+            using (var second = new MessageSender(channel))
+            {
+                var failed = new ManualResetEvent(false);
+                second.Failed += (s, e) => failed.Set();
+                first.Start();
+                SpinWait.SpinUntil(() => first.CurrentState == State.Running);
+
+                second.Start();
+                Assert.True(failed.WaitOne(TimeoutMs));
+                Assert.Equal(State.Error, second.CurrentState);
+            }
+        }
     }
 }
