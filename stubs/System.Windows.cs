@@ -12,12 +12,7 @@ namespace System.Windows
 {
     internal class Deployment
     {
-        private static readonly Deployment current = new Deployment();
-
-        public static Deployment Current
-        {
-            get { return current; }
-        }
+        public static Deployment Current { get; } = new Deployment();
 
         public Dispatcher Dispatcher { get; } = new Dispatcher();
     }
@@ -32,12 +27,7 @@ namespace System.Windows
 
     internal class Application
     {
-        private static readonly Application current = new Application();
-
-        public static Application Current
-        {
-            get { return current; }
-        }
+        public static Application Current { get; } = new Application();
 
         private Application()
         {
