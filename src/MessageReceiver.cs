@@ -678,6 +678,10 @@ namespace Agent.Messaging
 
             if (isFinalizing == true)
                 this.logger.Log("Exceptions are expected if some items are already disposed...");
+
+            // wait until the wait thread has left 'Starting'; once 'Disposed', it can't go to 'Running'
+            while (this.stateMachine.CurrentState == SenderReceiverStateMachineState.Starting)
+                Thread.Sleep(1);
             
             // only dispose if we're not already going; we set the state to disposed right away because:
             //  - Being in the 'disposed' state means that private code won't try and re-dispose us

@@ -474,6 +474,10 @@ namespace Agent.Messaging
             if(isFinalizing)
                 this.logger.Log("Exceptions are expected if some items are already disposed...");
 
+            // Wait until the thread has left Starting; once Disposed, it can't go to Running
+            while(this.CurrentState == SenderReceiverStateMachineState.Starting)
+                Thread.Sleep(1);
+
             // Go to the disposed state and if we were already there, shortcut out
             lock(this)
             {

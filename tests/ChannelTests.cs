@@ -161,6 +161,27 @@ namespace Agent.Messaging.Tests
         }
 
         [Fact]
+        public void EndsDisposedRightAfterStartStopTheirLoops()
+        {
+            const int passes = 20;
+            var stopped = new CountdownEvent(2 * passes);
+            for (int i = 0; i < passes; i++)
+            {
+                string channel = NewChannel();
+                var receiver = new MessageReceiver(channel);
+                receiver.Stopped += (s, e) => stopped.Signal();
+                receiver.Start();
+                receiver.Dispose();
+
+                var sender = new MessageSender(channel);
+                sender.Stopped += (s, e) => stopped.Signal();
+                sender.Start();
+                sender.Dispose();
+            }
+            Assert.True(stopped.Wait(TimeoutMs));
+        }
+
+        [Fact]
         public void ReceiverStartedLateGetsEarlierMessages()
         {
             string channel = NewChannel();
