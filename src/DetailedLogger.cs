@@ -360,8 +360,11 @@ namespace Agent.Messaging
 
          // Once the log string is built, we write it to the log file...
          bool useDebugWindow = true;
+         // The stream is read once, so a Close() on another thread that nulls the field cannot
+         // leave this method locking or writing through a null reference.
+         IsolatedStorageFileStream stream = fileStream;
          // In the event there's no log file we just skip the I/O and only write to the debugger window...
-         if (fileStream != null)
+         if (stream != null)
             {
             // Encoding happens before taking the stream lock so the lock is held only for the
             // write itself.
@@ -369,7 +372,7 @@ namespace Agent.Messaging
             
             // Locking the stream object serializes writers so lines from different threads never
             // interleave; Close() takes the same lock before closing the stream.
-            lock (fileStream)
+            lock (stream)
                {
                // Throws only when a stream is still present but the log was marked closed; with no
                // stream the line falls through to the debug window instead.
@@ -379,10 +382,10 @@ namespace Agent.Messaging
                // Actually write the log data to the log file...
                try
                   {
-                  fileStream.Write( buffer, 0, buffer.Length );
+                  stream.Write( buffer, 0, buffer.Length );
                   // Now write a newline...
-                  fileStream.Write( NEWLINE_BYTES, 0, NEWLINE_BYTES.Length );
-                  fileStream.Flush();
+                  stream.Write( NEWLINE_BYTES, 0, NEWLINE_BYTES.Length );
+                  stream.Flush();
 
                   // The debug window is skipped only after a successful write (unless always
                   // requested), so a failed write still shows the line in the debugger.

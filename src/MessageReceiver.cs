@@ -196,11 +196,9 @@ namespace Agent.Messaging
             // if we're already starting or running, that's OK - just return. Otherwise try and move to the Starting state
             lock (this)
             {
-                // Transitions to the current state are allowed, so the AND holds in Starting and a
-                // repeated Start returns there. Running cannot move to Starting, so a Start while
-                // Running reaches GoToState, which throws.
-                if (this.stateMachine.CanGoToState(SenderReceiverStateMachineState.Starting) &&
-                    this.stateMachine.IsInState(SenderReceiverStateMachineState.Starting, SenderReceiverStateMachineState.Running))
+                // A repeated Start returns here in Starting or Running; any other state that
+                // cannot move to Starting reaches GoToState, which throws.
+                if (this.stateMachine.IsInState(SenderReceiverStateMachineState.Starting, SenderReceiverStateMachineState.Running))
                 {
                     return;
                 }

@@ -155,8 +155,7 @@ namespace Agent.Messaging
             {
                 // Returns early when already Starting or Running, so a second Start never starts
                 // the thread twice.
-                if( this.stateMachine.CanGoToState(SenderReceiverStateMachineState.Starting) &&
-                    this.stateMachine.IsInState(SenderReceiverStateMachineState.Starting, SenderReceiverStateMachineState.Running) )
+                if( this.stateMachine.IsInState(SenderReceiverStateMachineState.Starting, SenderReceiverStateMachineState.Running) )
                     return;
 
                 this.stateMachine.GoToState(SenderReceiverStateMachineState.Starting);

@@ -39,6 +39,11 @@ namespace Agent.Messaging
             {
                 retval = WaitHandleResult.Disposed;
             }
+            catch(AbandonedMutexException)
+            {
+                // The abandoned mutex now belongs to this thread, so it is reported as acquired.
+                retval = WaitHandleResult.Acquired;
+            }
 
             return retval;
         }
@@ -86,6 +91,12 @@ namespace Agent.Messaging
             catch(ObjectDisposedException)
             {
                 retval = WaitHandleResult.Disposed;
+            }
+            catch(AbandonedMutexException e)
+            {
+                // The abandoned mutex now belongs to this thread, so it is reported as acquired.
+                retval = WaitHandleResult.Acquired;
+                acquiredIndex = e.MutexIndex;
             }
 
             return retval;

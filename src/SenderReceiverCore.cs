@@ -226,14 +226,15 @@ namespace Agent.Messaging
          // state at all...
          if (!this.allowedTransitions.ContainsKey(newState))
             {
-            exception = new ArgumentOutOfRangeException(newState + " is not a valid state", "newState");
+            exception = new ArgumentOutOfRangeException("newState", newState + " is not a valid state");
             return false;
             }
 
          // Here we finally check for an allowed transition - it's not the state values themselves we test against,
          // it's whether the transition between them is defined as legal.
-         IEnumerable<T> legalTransitions = allowedTransitions[this.currentState];
-         if (legalTransitions.Contains(newState))
+         // A current state with no entry (a sink state left out of the map) allows no transition out.
+         IEnumerable<T> legalTransitions;
+         if (allowedTransitions.TryGetValue(this.currentState, out legalTransitions) && legalTransitions.Contains(newState))
             {
             return true;
             }

@@ -72,6 +72,8 @@ namespace Agent.Messaging.Tests
                 Assert.Equal(State.Initialized, sender.CurrentState);
 
                 sender.Start();
+                Assert.True(SpinWait.SpinUntil(() => sender.CurrentState == State.Running, TimeoutMs));
+                sender.Start();
                 using (var receiver = new MessageReceiver(channel))
                 {
                     var recorder = new Recorder(receiver);
@@ -149,6 +151,8 @@ namespace Agent.Messaging.Tests
             {
                 var recorder = new Recorder(receiver);
                 receiver.Start();
+                Assert.True(SpinWait.SpinUntil(() => receiver.CurrentState == State.Running, TimeoutMs));
+                receiver.Start();
                 receiver.Stop();
                 Assert.Equal(State.Initialized, receiver.CurrentState);
                 Assert.True(recorder.Stopped.WaitOne(TimeoutMs));
@@ -157,6 +161,14 @@ namespace Agent.Messaging.Tests
                 receiver.StopAsync();
                 Assert.True(recorder.Stopped.WaitOne(TimeoutMs));
                 Assert.Equal(State.Initialized, receiver.CurrentState);
+
+                // A handler may dispose the receiver that raised Stopped.
+                var disposed = new ManualResetEvent(false);
+                receiver.Stopped += (s, e) => { receiver.Dispose(); disposed.Set(); };
+                receiver.Start();
+                receiver.StopAsync();
+                Assert.True(disposed.WaitOne(TimeoutMs));
+                Assert.Equal(State.Disposed, receiver.CurrentState);
             }
         }
 

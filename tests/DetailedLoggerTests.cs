@@ -3,6 +3,7 @@ namespace Agent.Messaging.Tests
     using System;
     using System.IO;
     using System.Linq;
+    using System.Threading;
     using Xunit;
 
     /// <summary>
@@ -73,6 +74,35 @@ namespace Agent.Messaging.Tests
             new DetailedLogger("Second");
             DetailedLogger.Close();
             Assert.Contains(LogLines(), line => line.Contains("\tWarning\tCrash sentinel exists; last session may have crashed\t"));
+        }
+
+        [Fact]
+        public void LoggingGoesOnWhileAnotherThreadClosesTheLog()
+        {
+            var logger = new DetailedLogger("Writer");
+            Exception failure = null;
+            bool done = false;
+            var writer = new Thread(() =>
+            {
+                try
+                {
+                    while (!Volatile.Read(ref done))
+                        logger.Log("line");
+                }
+                catch (Exception e)
+                {
+                    failure = e;
+                }
+            });
+            writer.Start();
+            for (int i = 0; i < 200 && failure == null; i++)
+            {
+                DetailedLogger.Close();
+                new DetailedLogger("Reopener");
+            }
+            Volatile.Write(ref done, true);
+            writer.Join();
+            Assert.Null(failure);
         }
 
         [Fact]

@@ -50,6 +50,28 @@ namespace Agent.Messaging.Tests
         }
 
         [Fact]
+        public void SafeWaitsTakeAMutexAbandonedByAnEndedThread()
+        {
+            var mutex = new Mutex(false, Guid.NewGuid().ToString());
+            Abandon(mutex);
+            Assert.Equal(WaitHandleResult.Acquired, mutex.SafeWaitOne(0));
+            mutex.ReleaseMutex();
+
+            int index;
+            Abandon(mutex);
+            Assert.Equal(WaitHandleResult.Acquired, MutexExtensions.SafeWaitAny(new WaitHandle[] { new ManualResetEvent(false), mutex }, 0, out index));
+            Assert.Equal(1, index);
+            mutex.ReleaseMutex();
+        }
+
+        private static void Abandon(Mutex mutex)
+        {
+            var holder = new Thread(() => mutex.WaitOne());
+            holder.Start();
+            holder.Join();
+        }
+
+        [Fact]
         public void SafeReleaseMutexRefusesNullAndRethrowsForAMutexNotHeld()
         {
             Assert.Throws<ArgumentNullException>(() => MutexExtensions.SafeReleaseMutex(null));

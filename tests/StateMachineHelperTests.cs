@@ -37,6 +37,7 @@ namespace Agent.Messaging.Tests
             Assert.Equal(State.Running, machine.CurrentState);
             machine.GoToState(State.Error);
             Assert.Equal(State.Error, machine.CurrentState);
+            Assert.False(machine.CanGoToState(State.Running));
 
             var looping = new StateMachineHelper<State>(Table(), null, State.Initialized, true);
             Assert.True(looping.CanGoToState(State.Initialized));
