@@ -351,7 +351,7 @@ namespace Agent.Messaging
                 this.logger.Log ("About to wait indefinitely for the pending message flag");
                 // An auto-reset event: several Set calls before this wait wake the loop only once,
                 // so the whole queue is drained on each wake.
-                result = this.messagesToBeSent.SafeWaitOne(-1);
+                result = this.messagesToBeSent.SafeWaitOne(Timeout.Infinite);
 
                 if(result != WaitHandleResult.Acquired)
                 {
