@@ -438,7 +438,7 @@ namespace Agent.Messaging
             {
                 // Reads the clock a second time rather than using now, and the delta is shared
                 // across all threads and loggers, so it is only an approximation; 25,000 ticks
-                // gives "3" ms after integer division by 10,000.
+                // gives "2" ms after integer division by 10,000.
                 logEntry.Add((TrackTimeDelta(DateTime.Now.Ticks) / TimeSpan.TicksPerMillisecond).ToString("N0"));
             }
 

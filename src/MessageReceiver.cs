@@ -79,9 +79,8 @@ namespace Agent.Messaging
         {
             // set up the allowed state transitions, keyed on the state being left
             allowedTransitions = new Dictionary<SenderReceiverStateMachineState, IEnumerable<SenderReceiverStateMachineState>>();
-            // Keys are the state being left. States with no entry, and the sink states below,
-            // allow no transition out. The one exception is Disposed, which Dispose enters from
-            // any state.
+            // Keys are the state being left. A state with no entry (Error, Disposed) can only move
+            // to one of the sink states below, which every state can move to.
             allowedTransitions[SenderReceiverStateMachineState.Uninitialized] = new SenderReceiverStateMachineState[] { SenderReceiverStateMachineState.Initialized };     // newly created object only can go to initialized
             allowedTransitions[SenderReceiverStateMachineState.Initialized] = new SenderReceiverStateMachineState[] { SenderReceiverStateMachineState.Starting };
             allowedTransitions[SenderReceiverStateMachineState.Starting] = new SenderReceiverStateMachineState[] { SenderReceiverStateMachineState.Running }; 
@@ -340,9 +339,9 @@ namespace Agent.Messaging
             lock (this)
             {
                 bool invalidStates;
-				// Stop is only possible from a non-sink state; in a sink state (Stopping,
-				// Disposed, Error) invalidStates stays false, so the signal below is still set.
-				// That lets Dispose, already in Disposed, stop a running loop.
+				// Stopping is a sink state, so this test always passes. Stop returns in Stopping,
+				// Uninitialized, Initialized and Disconnected, and goes on in Running, Disposed and
+				// Error; so Dispose, already in Disposed, still stops a running loop.
 				if (this.stateMachine.CanGoToState(SenderReceiverStateMachineState.Stopping))
 				{
 					invalidStates = this.stateMachine.IsInState(SenderReceiverStateMachineState.Stopping, SenderReceiverStateMachineState.Uninitialized, SenderReceiverStateMachineState.Initialized, SenderReceiverStateMachineState.Disconnected);

@@ -587,8 +587,7 @@ namespace Agent.Messaging
                         SenderReceiverStateMachineState.Initialized
                     };
 
-            // Presumably states reachable from any state, assuming that is how StateMachineHelper
-            // treats them.
+            // States that StateMachineHelper lets every state move to.
             sinkStates = new SenderReceiverStateMachineState[]
                 {
                     SenderReceiverStateMachineState.Stopping,

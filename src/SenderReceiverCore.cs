@@ -82,8 +82,8 @@ namespace Agent.Messaging
             throw new ArgumentException("Must have at least one transition defined", "allowedTransitions");
             }
 
-         // The initial state must be a key so that allowedTransitions[currentState] is defined on
-         // the first transition check.
+         // The initial state must be a key so that the first transition check finds the
+         // transitions out of it.
          if (!allowedTransitions.ContainsKey(initialState))
             {
             throw new ArgumentException("Initial state must exist as a start state in the allowedTransitions dictionary", "initialState");
