@@ -588,8 +588,7 @@ namespace Agent.Messaging
             int numMessagesHandled = 0;
 
             // drain the queue of any waiting messages
-            string[] messages;
-            messages = this.queue.DequeueAllMessages();
+            string[] messages = this.queue.DequeueAllMessages();
             
             // A null or empty result is allowed; nothing is raised and 0 is returned.
             if (messages != null && messages.Length > 0)
