@@ -219,7 +219,7 @@ namespace Agent.Messaging
             this.waitLoopTerminatedSignal.Reset();
             // This must be set before the wait thread starts. If it were left over from an earlier
             // run as Error or Disconnected, WaitThreadExitHandler could act on a stale value.
-            // WaitForMessages overwrites it with Error at once.
+            // WaitForMessages overwrites it with Stopping at once.
             this.waitThreadExitState = SenderReceiverStateMachineState.Running;			// after kicking off the thread, will be in the 'Running' state until it goes wrong
 
             this.waitLoopThread.Start();
@@ -407,8 +407,9 @@ namespace Agent.Messaging
             // move to running state
             this.stateMachine.GoToState(SenderReceiverStateMachineState.Running);
 
-            // default thread exit state in error, unless we really do manage to exit OK (due to exit signal) or sender disconnect
-            this.waitThreadExitState = SenderReceiverStateMachineState.Error;
+            // default thread exit state is stopping: the loop test below fails only once Stop or Dispose has moved the state on;
+            // a sender disconnect or a failed wait sets its own exit state
+            this.waitThreadExitState = SenderReceiverStateMachineState.Stopping;
 
             // the main loop of the listening thread: do the following in a loop until we exit:
             //  1. wait until a message is waiting at the queue, or the channel mutex disconnects, or we're told to stop
@@ -463,6 +464,7 @@ namespace Agent.Messaging
                 {
                     this.logger.Log("Couldn't acquire either handle (" + result + ")", LoggerSeverity.Error);
                     System.Diagnostics.Debug.Assert(false, "Couldn't acquire handles for waiting!");
+                    this.waitThreadExitState = SenderReceiverStateMachineState.Error;
                     break;
                 }
 
